@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace ClassCyroRixPdfSign
 {
@@ -38,7 +39,7 @@ namespace ClassCyroRixPdfSign
             store.Close();
             if (i == -1)
             {
-                return "Greška, sertifikat sa serijskim brojem " + certSernum + "nije pronađen.";
+                return "Greška, sertifikat sa serijskim brojem " + certSernum + " nije pronađen.";
             }
             cert = Certificates[i];
             return "Uspešno";
@@ -72,11 +73,11 @@ namespace ClassCyroRixPdfSign
                 var cp = new X509CertificateParser();
                 X509Certificate[] chain = { cp.ReadCertificate(cert.RawData) };
 
-                sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WincerSigned);
 
                 sap.SetVisibleSignature(new Rectangle(hPozicija, vPozicija, hPozicija + 100, vPozicija + 50), strana, null);
 
-                var dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+                var dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
 
                 dic.Date = new PdfDate(sap.SignDate);
                 dic.Name = cert.Subject;
@@ -92,7 +93,7 @@ namespace ClassCyroRixPdfSign
 
                 int csize = 4096 * 2;
 
-                var exc = new Dictionary<PdfName, int> { { PdfName.CONTENTS, csize * 2 + 2 } };
+                var exc = new System.util.NullValueDictionary<PdfName, int> { { PdfName.Contents, csize * 2 + 2 } };
 
                 sap.PreClose(exc);
 
@@ -113,7 +114,7 @@ namespace ClassCyroRixPdfSign
 
                 var dic2 = new PdfDictionary();
 
-                dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+                dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
 
                 sap.Close(dic2);
 
