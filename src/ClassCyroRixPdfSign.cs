@@ -69,6 +69,8 @@ namespace ClassCyroRixPdfSign
                 var stp = PdfStamper.CreateSignature(rdr, st, '\0');
 
                 var sap = stp.SignatureAppearance;
+                sap.Reason = razlog;
+                sap.Location = lokacija;
 
                 var cp = new X509CertificateParser();
                 X509Certificate[] chain = { cp.ReadCertificate(cert.RawData) };
@@ -132,7 +134,7 @@ namespace ClassCyroRixPdfSign
         {
             var contentInfo = new ContentInfo(msg);
             var signedCms = new SignedCms(contentInfo, detached);
-            var cmsSigner = new CmsSigner(cert) { IncludeOption = X509IncludeOption.ExcludeRoot };
+            var cmsSigner = new CmsSigner(cert) { IncludeOption = X509IncludeOption.ExcludeRoot, DigestAlgorithm = new Oid("1.3.14.3.2.26") };
 
             signedCms.ComputeSignature(cmsSigner, false);
 

@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
 using Xunit;
 using Potpis = ClassCyroRixPdfSign.ClassCyroRixPdfSign;
 
@@ -36,6 +39,22 @@ public class PotpisTests : IClassFixture<SertifikatFixture>
         this.fixture = fixture;
     }
 
+    private static string DveStranePdf()
+    {
+        var fajl = Path.GetTempFileName();
+        using (var fs = File.Create(fajl))
+        {
+            var doc = new Document();
+            PdfWriter.GetInstance(doc, fs);
+            doc.Open();
+            doc.Add(new Paragraph("Strana 1"));
+            doc.NewPage();
+            doc.Add(new Paragraph("Strana 2"));
+            doc.Close();
+        }
+        return fajl;
+    }
+
     [Fact]
     public void GetCertBySernum_BiraSertifikat()
     {
@@ -48,5 +67,42 @@ public class PotpisTests : IClassFixture<SertifikatFixture>
     public void GetCertBySernum_NepoznatSerijskiBroj()
     {
         Assert.Equal("Greška, sertifikat sa serijskim brojem 00 nije pronađen.", Potpis.GetCertBySernum("00"));
+    }
+
+    [Fact]
+    public void SignPdf_PotpisujeFajl()
+    {
+        var fajl = DveStranePdf();
+        Assert.Equal("Uspešno", Potpis.GetCertBySernum(fixture.Sertifikat.SerialNumber));
+        Potpis.strana = 2;
+        Potpis.hPozicija = 300;
+        Potpis.vPozicija = 100;
+        Potpis.razlog = "Odobreno";
+        Potpis.lokacija = "Beograd";
+
+        Assert.Equal("Uspešno", Potpis.SignPdf(fajl));
+
+        var rdr = new PdfReader(fajl);
+        var af = rdr.AcroFields;
+        var ime = Assert.Single(af.GetSignatureNames());
+        var pk = af.VerifySignature(ime);
+        Assert.True(pk.Verify());
+        Assert.True(af.SignatureCoversWholeDocument(ime));
+        Assert.Equal("Odobreno", pk.Reason);
+        Assert.Equal("Beograd", pk.Location);
+        Assert.Equal(new float[] { 2, 300, 100, 400, 150 }, af.GetFieldPositions(ime));
+        rdr.Close();
+        File.Delete(fajl);
+    }
+
+    [Fact]
+    public void SignPdf_BezSertifikata()
+    {
+        var fajl = DveStranePdf();
+        var pre = File.ReadAllBytes(fajl);
+        Potpis.cert = null;
+        Assert.Equal("Greska, nije zadat sertifikat", Potpis.SignPdf(fajl));
+        Assert.Equal(pre, File.ReadAllBytes(fajl));
+        File.Delete(fajl);
     }
 }
