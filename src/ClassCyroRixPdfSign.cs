@@ -66,7 +66,7 @@ namespace ClassCyroRixPdfSign
             {
 
                 var rdr = new PdfReader(pdfData);
-                var stp = PdfStamper.CreateSignature(rdr, st, '\0');
+                var stp = PdfStamper.CreateSignature(rdr, st, '\0', null, rdr.AcroFields.GetSignatureNames().Count > 0);
 
                 var sap = stp.SignatureAppearance;
                 sap.Reason = razlog;

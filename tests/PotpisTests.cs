@@ -92,6 +92,12 @@ public class PotpisTests : IClassFixture<SertifikatFixture>
         Assert.Equal("Beograd", pk.Location);
         Assert.Equal(new float[] { 2, 300, 100, 400, 150 }, af.GetFieldPositions(ime));
         rdr.Close();
+
+        // Drugi potpis ne sme da pokvari prvi.
+        Assert.Equal("Uspešno", Potpis.SignPdf(fajl));
+        rdr = new PdfReader(fajl);
+        Assert.True(rdr.AcroFields.VerifySignature(ime).Verify());
+        rdr.Close();
         File.Delete(fajl);
     }
 
