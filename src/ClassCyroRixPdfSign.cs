@@ -102,7 +102,7 @@ namespace ClassCyroRixPdfSign
 
                 var sdata = sap.RangeStream;
                 int read; var sbuf = new byte[8192];
-                while ((read = sdata.Read(sbuf, 0, 8192)) > 0)
+                while ((read = sdata.Read(sbuf, 0, sbuf.Length)) > 0)
                 {
                     s.TransformBlock(sbuf, 0, read, sbuf, 0);
                 }
